@@ -47,7 +47,7 @@ public static class FsSafeWindowsHelper
         }
     }
 
-    static Dictionary<string, object> Failure(string code, string message)
+    internal static Dictionary<string, object> Failure(string code, string message)
     {
         return new Dictionary<string, object> { { "ok", false }, { "code", code }, { "message", message } };
     }
