@@ -307,18 +307,18 @@ public static class FsSafeWindowsOwnerQuery
             {
                 GenericAce abstractAce = enumerator.Current;
                 CommonAce ace = abstractAce as CommonAce;
-                int aceType = (byte)abstractAce.AceType;
-                // Only plain allow (0) and deny (1) ACEs are reported; object, callback or other
-                // ACEs are skipped and mark the list incomplete, so callers cannot treat a partial
-                // list as full.
-                if (ace == null || ace.IsCallback || (aceType != 0 && aceType != 1))
+                AceType aceType = abstractAce.AceType;
+                // Only plain allow and deny ACEs are reported; object, callback or other ACEs are
+                // skipped and mark the list incomplete, so callers cannot treat a partial list as
+                // full.
+                if (ace == null || ace.IsCallback || (aceType != AceType.AccessAllowed && aceType != AceType.AccessDenied))
                 {
                     complete = false;
                     continue;
                 }
                 // The mask is widened to a long and masked to 32 bits so a negative int mask is
                 // emitted as its unsigned value, e.g. -1 becomes 4294967295.
-                aces.Add(new Dictionary<string, object> { { "sid", ace.SecurityIdentifier.Value }, { "mask", ace.AccessMask & 4294967295L }, { "deny", aceType == 1 }, { "inheritOnly", (abstractAce.AceFlags & AceFlags.InheritOnly) != 0 } });
+                aces.Add(new Dictionary<string, object> { { "sid", ace.SecurityIdentifier.Value }, { "mask", ace.AccessMask & uint.MaxValue }, { "deny", aceType == AceType.AccessDenied }, { "inheritOnly", (abstractAce.AceFlags & AceFlags.InheritOnly) != 0 } });
             }
         }
         // daclPresent distinguishes a null DACL, which has no entries at all, from an empty DACL
