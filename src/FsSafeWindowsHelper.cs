@@ -288,11 +288,10 @@ public static class FsSafeWindowsOwnerQuery
         string owner = security.GetOwner(typeof(SecurityIdentifier)).Value;
         FsSafeWindowsBridge.PrivateIdentity privateIdentity = new FsSafeWindowsBridge.PrivateIdentity();
         string current = privateIdentity.User.Value;
-        string rootText = Path.GetPathRoot(path);
         // Matches a \\?\C:\ extended-length drive path, whose root is taken as the "C:\" part,
         // since GetPathRoot does not give a plain drive root for this form.
         bool extended = path.Length >= 7 && path.StartsWith("\\\\?\\") && char.IsLetter(path[4]) && path[5] == ':' && path[6] == '\\';
-        string root = extended ? path.Substring(4, 3) : rootText;
+        string root = extended ? path.Substring(4, 3) : Path.GetPathRoot(path);
         // A leading double backslash that is not the extended drive form is treated as a UNC share
         // and reported remote without querying a drive.
         bool remote = (path.StartsWith("\\\\") && !extended) || new DriveInfo(root).DriveType == DriveType.Network;
@@ -302,10 +301,8 @@ public static class FsSafeWindowsOwnerQuery
         List<object> aces = new List<object>();
         if (dacl != null)
         {
-            AceEnumerator enumerator = dacl.GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (GenericAce abstractAce in dacl)
             {
-                GenericAce abstractAce = enumerator.Current;
                 CommonAce ace = abstractAce as CommonAce;
                 AceType aceType = abstractAce.AceType;
                 // Only plain allow and deny ACEs are reported; object, callback or other ACEs are
