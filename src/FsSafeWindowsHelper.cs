@@ -79,11 +79,9 @@ public static class FsSafeWindowsHelper
             return Json(Failure("EINVAL", "Invalid Windows security path batch"));
         }
 
-        StringBuilder result = new StringBuilder("{\"ok\":true,\"result\":[");
-        // Must match the text the builder starts with, because its byte count seeds the running
-        // output size.
         const string prefix = "{\"ok\":true,\"result\":[";
         const string suffix = "]}";
+        StringBuilder result = new StringBuilder(prefix);
         int size = Utf8.GetByteCount(prefix) + Utf8.GetByteCount(suffix);
         string separator = "";
         foreach (string path in paths)
